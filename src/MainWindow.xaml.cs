@@ -644,8 +644,8 @@ public sealed partial class MainWindow : Window
         // Without this the microphone is simply silent: the voice changer does
         // nothing, the meter stays on the floor, and the recording has no sound.
         var permission = await Permissions.EnsureMicrophoneAsync();
-        // NotDetermined is let through so the system can ask the user when the device is opened.
-        if (permission is PermissionResult.Granted or PermissionResult.NotDetermined)
+        // Unknown is let through so the system can ask the user when the device is opened.
+        if (permission is PermissionResult.Allowed or PermissionResult.Unknown)
             return true;
         ShowError(permission == PermissionResult.DeniedForAllApps
             ? "Microphone access is turned off for all apps. Opening Settings…"
@@ -659,8 +659,8 @@ public sealed partial class MainWindow : Window
         // Without this the camera yields no frames at all. Ask for it before
         // touching the device.
         var access = await Permissions.EnsureCameraAsync();
-        // As with the microphone, NotDetermined is let through.
-        if (access is PermissionResult.Granted or PermissionResult.NotDetermined)
+        // As with the microphone, Unknown is let through.
+        if (access is PermissionResult.Allowed or PermissionResult.Unknown)
             return true;
         ShowError(access == PermissionResult.DeniedForAllApps
             ? "Camera access is turned off for all apps. Opening Settings…"
