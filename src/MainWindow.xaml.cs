@@ -130,6 +130,8 @@ public sealed partial class MainWindow : Window
         CountdownBox.SelectedIndex = 0;
 
         ScreenModeButton.IsChecked = true;              // screen recording is the default
+        AutoLevelSwitch.IsChecked = true;               // auto level is on, as in MicPipeline
+        VoiceChangerSwitch.IsChecked = true;            // the voice changer is on
         M4aButton.IsChecked = true;                     // compressed by default
 
         // Marshal the level onto the window's dispatcher before touching the meter.
