@@ -243,7 +243,7 @@ public sealed partial class ScreenRecorder : IDisposable
         if (frame == null || _stopping) return;
         var size = frame.ContentSize;
         // Keep a copy of the latest image, so the frame goes straight back to the pool.
-        using (var bitmap = CanvasBitmap.CreateFromDirect3D11Surface(_device!, frame.Surface))
+        using var bitmap = CanvasBitmap.CreateFromDirect3D11Surface(_device!, frame.Surface);
         lock (_screenLock)
         {
             if (_screen == null || _screen.Size.Width != size.Width || _screen.Size.Height != size.Height)
