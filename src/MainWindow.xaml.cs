@@ -610,14 +610,22 @@ public sealed partial class MainWindow : Window
                 await StopAsync();
                 return;
             }
+            if (_countdownTimer.IsEnabled)          // a second click cancels the countdown
+            {
+                _countdownTimer.Stop();
+                CountdownOverlay.Visibility = Visibility.Collapsed;
+                StatusText.Text = "Ready";
+                _countdownDone?.TrySetResult(false);
+                return;
+            }
 
             int seconds = Countdowns[Math.Max(0, CountdownBox.SelectedIndex)];
             if (seconds > 0)
             {
-                await RunCountdownAsync(seconds);
+                if (!await RunCountdownAsync(seconds)) return;      // cancelled while counting down
                 // Once the countdown ends, a recording that is already running is not started a
                 // second time.
-                if (_recording) return;             // cancelled while counting down
+                if (_recording) return;
             }
 
             await StartAsync();
@@ -837,7 +845,7 @@ public sealed partial class MainWindow : Window
         _dotPulse.Children.Add(pulse);
     }
 
-    private Task RunCountdownAsync(int seconds)
+    private Task<bool> RunCountdownAsync(int seconds)
     {
         _countdownRemaining = seconds;
         CountdownText.Text = seconds.ToString();
@@ -998,8 +1006,8 @@ public sealed partial class MainWindow : Window
         };
         row.PointerPressed += async (_, _) =>           // the whole row is the click target
         {
-            // A file path given as a Uri opens the file in its default app.
-            try { await Launcher.LaunchUriAsync(new Uri(file.FullName)); }
+            // The file opens in its default app.
+            try { await Launcher.LaunchFileAsync(await Windows.Storage.StorageFile.GetFileFromPathAsync(file.FullName)); }
             catch (Exception ex) { App.Log(ex); }
         };
         ToolTipService.SetToolTip(row, "Open");

@@ -22,6 +22,8 @@ public static class SelfTest
         void Say(string line) => log.Add(line);
         Camera.CameraCapture? camera = null;
         UI.BubbleWindow? window = null;
+        Audio.MicPipeline? mic = null;
+        Capture.ScreenRecorder? recorder = null;
 
         try
         {
@@ -31,7 +33,7 @@ public static class SelfTest
             // falls back to 4.
             int seconds = idx >= 0 && idx + 1 < args.Length && int.TryParse(args[idx + 1], out var s) ? s : 4;
 
-            var mic = new Audio.MicPipeline();
+            mic = new Audio.MicPipeline();
 
             bool wantBubble = Array.Exists(args, a => a == "--bubble");
             bool wantCard   = Array.Exists(args, a => a == "--card");
@@ -65,7 +67,7 @@ public static class SelfTest
                 }
             }
 
-            var recorder = new Capture.ScreenRecorder(mic)
+            recorder = new Capture.ScreenRecorder(mic)
             {
                 IncludeSystemAudio = false,
                 WatermarkText      = "Acme Corp - Q3 Demo",
@@ -105,6 +107,11 @@ public static class SelfTest
             // Runs even after an early return or exception, so the log always records what
             // happened; write errors are ignored.
             try { File.WriteAllLines(LogPath, log); } catch { }
+            // Releases what an early return or an exception left running; a second Dispose after
+            // the success path's does nothing.
+            recorder?.Dispose();
+            mic?.Dispose();
+            camera?.Dispose();
         }
     }
 

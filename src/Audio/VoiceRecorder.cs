@@ -17,6 +17,7 @@ public sealed class VoiceRecorder : IDisposable
     private string? _finalPath;
     private Format _format;
     private bool _recording;
+    private readonly object _lock = new();
 
     public VoiceRecorder(MicPipeline mic)
     {
@@ -46,11 +47,15 @@ public sealed class VoiceRecorder : IDisposable
     {
         if (!_recording) return null;
         _recording = false;
-        // Unsubscribed before the writer is disposed so no late frame writes to a closed file.
+        // Unsubscribed, and the writer disposed under the lock, so a frame callback already
+        // running finishes its write first and no late frame writes to a closed file.
         _mic.FramesAvailable -= OnFrames;
 
-        _wavWriter?.Dispose();
-        _wavWriter = null;
+        lock (_lock)
+        {
+            _wavWriter?.Dispose();
+            _wavWriter = null;
+        }
 
         if (_format == Format.M4a && _tempWavPath is not null && _finalPath is not null)
         {
@@ -68,7 +73,7 @@ public sealed class VoiceRecorder : IDisposable
     private void OnFrames(ReadOnlyMemory<float> frames)
     {
         // Copied because the span points at the mic's reused buffer.
-        _wavWriter?.WriteSamples(frames.Span.ToArray(), 0, frames.Length);
+        lock (_lock) _wavWriter?.WriteSamples(frames.Span.ToArray(), 0, frames.Length);
     }
 
     public void Dispose() => Stop();
