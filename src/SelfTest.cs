@@ -37,19 +37,19 @@ public static class SelfTest
 
             bool wantBubble = Array.Exists(args, a => a == "--bubble");
             bool wantCard   = Array.Exists(args, a => a == "--card");
-            int li = Array.IndexOf(args, "--logo");
-            string? showLogo = li >= 0 && li + 1 < args.Length ? args[li + 1] : null;
+            int logoIndex = Array.IndexOf(args, "--logo");
+            string? logoPath = logoIndex >= 0 && logoIndex + 1 < args.Length ? args[logoIndex + 1] : null;
 
             // A logo takes precedence over the camera bubble, so --bubble is ignored whenever
             // --logo is given.
-            if (showLogo != null)
+            if (logoPath != null)
             {
-                window = new UI.BubbleWindow((Camera.CameraCapture?)null, showLogo);
+                window = new UI.BubbleWindow(null, logoPath);
                 // A card is 390 wide and drawn square; otherwise 259 and circular.
                 window.Configure(wantCard ? 390 : 259, !wantCard);
                 window.PlaceAt(140, 780);
                 window.Activate();
-                Say("logo bubble shown: " + showLogo);
+                Say("logo bubble shown: " + logoPath);
             }
             else if (wantBubble)
             {
@@ -74,7 +74,7 @@ public static class SelfTest
                 WatermarkCorner    = Capture.WatermarkCorner.BottomLeft,
                 ShowBadge          = true,
                 Camera             = camera,
-                LogoPath           = showLogo,
+                LogoPath           = logoPath,
                 BubbleIsCircle     = !wantCard,
                 BubbleCenterProvider = () => window?.NormalisedCentre(),
             };
