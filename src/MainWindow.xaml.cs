@@ -65,7 +65,7 @@ public sealed partial class MainWindow : Window
     private TaskCompletionSource<bool>? _countdownDone;
 
     // The camera is created on demand and shared between preview and recordings.
-    private HappyRec.Camera.CameraCapture? _camera;
+    private CameraCapture? _camera;
 
     // The separate always-on-top bubble window, live whenever the bubble is showing.
     private BubbleWindow? _bubbleWindow;
@@ -340,7 +340,7 @@ public sealed partial class MainWindow : Window
                 }
                 // Reuse an open bubble rather than making a second window.
                 _bubbleWindow ??= NewBubbleWindow(
-                    new BubbleWindow((HappyRec.Camera.CameraCapture?)null, _logoPath));
+                    new BubbleWindow(null, _logoPath));
             }
             else
             {
@@ -348,7 +348,7 @@ public sealed partial class MainWindow : Window
                 {
                     // Ask for camera access before opening the device.
                     if (!await EnsureCameraAsync()) return false;
-                    var camera = new HappyRec.Camera.CameraCapture();
+                    var camera = new CameraCapture();
                     if (!await camera.StartAsync())
                     {
                         ShowError(camera.LastError ?? "The camera could not be started.");
@@ -686,8 +686,7 @@ public sealed partial class MainWindow : Window
     {
         // Dots separate the time because colons are not allowed in Windows file names. The seconds
         // keep recordings a second apart from colliding.
-        var startedAt = DateTime.Now;
-        string stamp = startedAt.ToString("yyyy-MM-dd HH.mm.ss");
+        string stamp = DateTime.Now.ToString("yyyy-MM-dd HH.mm.ss");
         // Push the current voice settings to the microphone before the recording starts.
         ApplyVoice();
         if (!await EnsureMicAsync()) return;
