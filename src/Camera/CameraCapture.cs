@@ -3,8 +3,6 @@ using Windows.Graphics.Imaging;
 using Windows.Media.Capture;
 using Windows.Media.Capture.Frames;
 using Windows.Media.MediaProperties;
-using WS = Windows.Graphics.Imaging;
-using WM = Windows.Media;
 
 namespace HappyRec.Camera;
 
@@ -54,7 +52,7 @@ public sealed class CameraCapture : IDisposable
             }
 
             // Requesting Bgra8 here lets most frames skip the per-frame conversion below.
-            _reader = await capture.CreateFrameReaderAsync(source, Windows.Media.MediaProperties.MediaEncodingSubtypes.Bgra8);
+            _reader = await capture.CreateFrameReaderAsync(source, MediaEncodingSubtypes.Bgra8);
             _reader.FrameArrived += OnFrameArrived;
             var status = await _reader.StartAsync();
             // On this failure path the reader and capture stay assigned, so StopAsync still
@@ -88,10 +86,10 @@ public sealed class CameraCapture : IDisposable
 
         // Win2D needs Bgra8 with premultiplied alpha, so anything else is converted into a new
         // bitmap.
-        var converted = bitmap.BitmapPixelFormat == WS.BitmapPixelFormat.Bgra8 &&
-                        bitmap.BitmapAlphaMode == WS.BitmapAlphaMode.Premultiplied
+        var converted = bitmap.BitmapPixelFormat == BitmapPixelFormat.Bgra8 &&
+                        bitmap.BitmapAlphaMode == BitmapAlphaMode.Premultiplied
             ? bitmap
-            : SoftwareBitmap.Convert(bitmap, WS.BitmapPixelFormat.Bgra8, WS.BitmapAlphaMode.Premultiplied);
+            : SoftwareBitmap.Convert(bitmap, BitmapPixelFormat.Bgra8, BitmapAlphaMode.Premultiplied);
 
         lock (_lock)
         {
